@@ -599,8 +599,8 @@ namespace PstSearch.Core
             bool needPost = postTokens.Count > 0;
             if (match == null) return hits;
 
-            // Any sort mode other than DateDesc sorts ascending.
-            string order = sort == SortMode.DateDesc ? "m.sent_utc DESC" : "m.sent_utc ASC";
+            // Any sort mode other than Newest sorts ascending.
+            string order = sort == SortMode.Newest ? "m.sent_utc DESC" : "m.sent_utc ASC";
             using (var cmd = _c.CreateCommand())
             {
                 var sb = new StringBuilder();
@@ -1090,7 +1090,7 @@ namespace PstSearch.Core
             {
                 // Every id is read in date order and filtered in memory so the result keeps date
                 // order and stops at limit.
-                cmd.CommandText = "SELECT id FROM mails ORDER BY sent_utc " + (sort == SortMode.DateDesc ? "DESC" : "ASC");
+                cmd.CommandText = "SELECT id FROM mails ORDER BY sent_utc " + (sort == SortMode.Newest ? "DESC" : "ASC");
                 using (var rd = cmd.ExecuteReader())
                 {
                     while (rd.Read())

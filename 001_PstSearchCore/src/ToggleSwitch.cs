@@ -57,7 +57,11 @@ namespace PstSearch.Core
         /// <summary>
         /// The scale never goes below 1. At 144 DPI K is 1.5, which gives a 60×30 track.
         /// </summary>
-        float K { get { return Math.Max(1f, DeviceDpi / 96f); } }
+        float K { get { try { return Math.Max(1f, Dpi() / 96f); } catch (MissingMethodException) { return 1f; } } }
+
+        // Mono's Windows Forms has no DeviceDpi; the JIT fails on this method alone, so K can catch it.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        int Dpi() { return DeviceDpi; }
         int TrackW { get { return (int)Math.Round(40 * K); } }
         int TrackH { get { return (int)Math.Round(20 * K); } }
 

@@ -712,8 +712,9 @@ namespace PstSearch.Addin
             if (ui == null) return Loc.T("Outlook się zamyka.");
             ui.Invoke(new Action(() =>
             {
-                // Mounts unconditionally and records no ownership, unlike EnsureMounted.
-                try { _app.Session.AddStoreEx(path, Outlook.OlStoreType.olStoreUnicode); }
+                // Mounts unconditionally and records no ownership, unlike EnsureMounted; a store
+                // EnsureMounted attached earlier now stays attached when the window closes.
+                try { _app.Session.AddStoreEx(path, Outlook.OlStoreType.olStoreUnicode); lock (_ourMounts) { _ourMounts.Remove(path); } }
                 catch (Exception ex) { err = ex.Message; }
             }));
             return err;

@@ -260,9 +260,9 @@ namespace PstSearch.Tests
         }
 
         [Fact]
-        public void MalformedKeyActivationAndMessages()
+        public async System.Threading.Tasks.Task MalformedKeyActivationAndMessages()
         {
-            var r = LicenseService.Instance.ActivateAsync("PSTS-123", CancellationToken.None).GetAwaiter().GetResult();
+            var r = await LicenseService.Instance.ActivateAsync("PSTS-123", CancellationToken.None);
             Assert.Equal("INVALID_KEY", r.Code);
             Assert.False(r.Ok);
             Assert.Equal(LicenseState.Unknown, LicenseService.Instance.State);

@@ -107,7 +107,7 @@ namespace PstSearch.Tests
         void Select(string q)
         {
             Search(q, false, 0);
-            Assert.Equal(1, _f.HitList.Items.Count);
+            Assert.Single(_f.HitList.Items);
             _f.HitList.Items[0].Selected = true;
             _f.ShowPreview();
         }

@@ -452,7 +452,7 @@ namespace PstSearch.Addin
             var names = new List<string>();
             foreach (var ci in _c.GetCategories()) if (!names.Contains(ci.Name)) names.Add(ci.Name);
             foreach (var c in (h.Categories ?? "").Split(CatSep, StringSplitOptions.RemoveEmptyEntries))
-                if (!HasCat(string.Join(",", names.ToArray()), c.Trim())) names.Add(c.Trim());
+                if (!names.Exists(n => string.Equals(n, c.Trim(), StringComparison.OrdinalIgnoreCase))) names.Add(c.Trim());
             _catMenu.Items.Clear();
             foreach (var n in names)
             {

@@ -139,8 +139,16 @@ namespace PstSearch.Tests
         }
 
         [Fact, Trait("Licence", "Started")]
-        public void Preview_OfUnmountedPst_MountsItAndHighlightsTerms()
+        public void Preview_OfUnmountedPst_MountsItAndHighlightsTerms_MissingPstIsNotCreated()
         {
+            File.Move(_arch, _arch + ".bak");
+            Select("archiwalny");
+            Assert.Contains(Loc.T("(Plik PST jest niedostępny - podgląd z indeksu.)"), _f.PreviewBox.Text);
+            _f.OpenSel();
+            Assert.Contains(_arch, _f.StatusLabel.Text);
+            Assert.False(File.Exists(_arch));
+            File.Move(_arch + ".bak", _arch);
+
             Select("archiwalny");
             var text = _f.PreviewBox.Text;
             Assert.Contains("Zestawienie kosztów z 2019 roku.", text);   // z pliku PST, nie z indeksu (tam bez diakrytykow)

@@ -119,6 +119,7 @@ namespace PstSearch.Core
                 { "Brak kategorii w Outlooku.", "No categories are defined in Outlook." },
                 { "Nie udało się zapisać zmiany w indeksie: ", "Could not save the change in the index: " },
                 { "Plik PST dołączony do profilu Outlooka: ", "PST file attached to the Outlook profile: " },
+                { "Plik PST nie istnieje: ", "The PST file does not exist: " },
                 { "Indeksowanie: plik {0} z {1} {2} - przejrzano {3}, nowych {4}", "Indexing: file {0} of {1} {2} - scanned {3}, new {4}" },
                 { "Indeksowanie zakończone.", "Indexing finished." },
                 { "Indeksowanie przerwał błąd krytyczny (szczegóły w dzienniku).", "Indexing was stopped by a critical error (see the log)." },

@@ -314,7 +314,7 @@ namespace PstSearch.Addin
             PreviewBox.Clear();
             if (h == null) return;
             var p = _c.GetPreview(h.EntryId);
-            if (p == null && !string.IsNullOrEmpty(h.StorePath))
+            if (p == null && !string.IsNullOrEmpty(h.StorePath) && File.Exists(h.StorePath))
             {
                 var err = _c.EnsureMounted(h.StorePath);
                 if (err != null) StatusLabel.Text = err;
@@ -371,7 +371,11 @@ namespace PstSearch.Addin
         {
             var h = Sel;
             if (h == null || _c.TryOpen(h.EntryId)) return;
-            if (!string.IsNullOrEmpty(h.StorePath)) _c.EnsureMounted(h.StorePath);
+            if (!string.IsNullOrEmpty(h.StorePath))
+            {
+                if (!File.Exists(h.StorePath)) { StatusLabel.Text = Loc.T("Plik PST nie istnieje: ") + h.StorePath; return; }
+                _c.EnsureMounted(h.StorePath);
+            }
             if (!_c.TryOpen(h.EntryId))
                 StatusLabel.Text = Loc.T("Nie udało się otworzyć wiadomości (mogła zostać przeniesiona lub usunięta z pliku PST).");
         }
@@ -403,9 +407,10 @@ namespace PstSearch.Addin
             using (var d = new Form { Text = Loc.T("Nagłówki internetowe") + " - " + h.Subject, Size = new Size(760, 520), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, ShowInTaskbar = false })
             {
                 var close = new Button { Text = Loc.T("Zamknij"), Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel };
-                d.Controls.Add(new TextBox
+                // RichTextBox jak w podgladzie: TextBox z poziomym paskiem zawiesza Mono na drugim watku UI.
+                d.Controls.Add(new RichTextBox
                 {
-                    Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,
+                    ReadOnly = true, WordWrap = false, DetectUrls = false, Dock = DockStyle.Fill,
                     Font = new Font(FontFamily.GenericMonospace, 9f), BackColor = Theme.W,
                     Text = txt.Replace("\r\n", "\n").Replace("\n", "\r\n")
                 });
@@ -495,6 +500,7 @@ namespace PstSearch.Addin
         {
             var h = Sel;
             if (h == null) return;
+            if (!File.Exists(h.StorePath)) { StatusLabel.Text = Loc.T("Plik PST nie istnieje: ") + h.StorePath; return; }
             var err = _c.Mount(h.StorePath);
             StatusLabel.Text = err ?? Loc.T("Plik PST dołączony do profilu Outlooka: ") + h.StorePath;
         }

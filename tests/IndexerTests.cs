@@ -147,6 +147,15 @@ namespace PstSearch.Tests
             Assert.Equal(0, run.Added);
         }
 
+        [Fact]
+        public void CancelledRun_Returns2()
+        {
+            var cfg = Cfg();
+            var r = new IndexRunner(cfg, null, new CancellationToken(true));
+            Assert.Equal(2, r.Run());
+            Assert.Equal(0, r.Added);
+        }
+
         /// <summary>Bramka licencji w procesie potomnym: zablokowany license.state -> kod 2, nic w indeksie.</summary>
         [Fact]
         public void RunWithBlockedLicence_Exits2_IndexesNothing()

@@ -157,11 +157,11 @@ namespace PstSearch.Indexer
                 }
                 _log(string.Format("{0}. Przejrzano: {1}, nowych: {2}, pominieto: {3}, usunieto z indeksu: {4}, niezmienionych plikow PST: {5}, bledow: {6}, czas: {7:hh\\:mm\\:ss}",
                     _ct.IsCancellationRequested ? "PRZERWANO" : "Koniec", Scanned, Added, Skipped, Removed, UnchangedFiles, Errors, sw.Elapsed));
-                // The later assignments take precedence, so the licence pause (2) overrides the
-                // missing default (4), which overrides partial errors (3).
+                // The later assignments take precedence, so a stop or the licence pause (2) overrides
+                // the missing default (4), which overrides partial errors (3).
                 if (Errors > 0) rc = 3;                    // czesc plikow pominieta z bledem
                 if (_noDefault) rc = 4;                    // tryb „tylko domyslny" bez trafienia
-                if (_licPaused) rc = 2;                    // wstrzymane przez licencje (jak przerwane)
+                if (_licPaused || _ct.IsCancellationRequested) rc = 2;   // przerwane albo wstrzymane przez licencje
                 _st.State = "done"; _st.Current = ""; PushStatus(true);
             }
             catch (System.Exception ex) { _st.State = "done"; _log("BLAD KRYTYCZNY: " + ex.Message); rc = 1; }

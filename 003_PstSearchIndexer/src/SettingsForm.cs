@@ -172,7 +172,8 @@ namespace PstSearch.Indexer
                 it.Selected = sel.Contains(n);
                 _list.Items.Add(it);
             };
-            foreach (var p in ProfileStores.Read()) add(p.Path, p.IsDefault, false);
+            foreach (var p in ProfileStores.Read())
+                add(p.Path, p.IsDefault, cfg.Sources.Exists(s => string.Equals(AppConfig.Norm(s), AppConfig.Norm(p.Path), StringComparison.OrdinalIgnoreCase)));
             foreach (string s in cfg.Sources)
             {
                 add(s, false, true);

@@ -9,11 +9,15 @@ runner=tests/bin/runner/xunit.console.exe
 dll=tests/bin/PstSearch.Tests.dll
 passed=0; failed=0
 for filter in '-notrait Licence=Started' '-trait Licence=Started'; do
-  data=$(mktemp -d)
-  out=$(XDG_DATA_HOME="$data" OUTLOOK_STANDIN_PROFILE="$data/profile.json" xvfb-run -a mono "$runner" "$dll" $filter -parallel none -noshadow 2>&1)
-  rc=$?
+  # Raz jeszcze, gdy swiezy Xvfb nie przyjal polaczenia (zdarza sie rzadko).
+  for try in 1 2; do
+    data=$(mktemp -d)
+    out=$(XDG_DATA_HOME="$data" OUTLOOK_STANDIN_PROFILE="$data/profile.json" xvfb-run -a mono "$runner" "$dll" $filter -parallel none -noshadow 2>&1)
+    rc=$?
+    rm -rf "$data"
+    echo "$out" | grep -q "Could not open display" || break
+  done
   echo "$out"
-  rm -rf "$data"
   line=$(echo "$out" | grep -E '=== TEST EXECUTION SUMMARY ===' -A3 | grep -E 'Total: ' | tail -1)
   t=$(echo "$line" | sed -nE 's/.*Total: ([0-9]+).*/\1/p'); e=$(echo "$line" | sed -nE 's/.*Errors: ([0-9]+).*/\1/p')
   f=$(echo "$line" | sed -nE 's/.*Failed: ([0-9]+).*/\1/p'); s=$(echo "$line" | sed -nE 's/.*Skipped: ([0-9]+).*/\1/p')

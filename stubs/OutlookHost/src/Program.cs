@@ -124,9 +124,9 @@ namespace OutlookStandIn
         {
             var app = new Outlook.Application();
             var ns = app.GetNamespace("MAPI");
-            // The profile becomes the stores given; the first mounted is the stand-in's default store.
+            // The profile becomes the stores given, even when a saved store's file is gone; the first mounted is the stand-in's default store.
             if (args.Length > 0)
-                foreach (Outlook.Store s in ns.Stores) ns.RemoveStore(s.GetRootFolder());
+                new Outlook.Profile { D = Outlook.Profile.Load().D, Stores = new List<string>(), Default = null }.Save();
             foreach (var a in args)
                 ns.AddStoreEx(Path.GetFullPath(a), Outlook.OlStoreType.olStoreUnicode);
             Application.EnableVisualStyles();

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using PstSearch.Addin;
 using PstSearch.Core;
@@ -95,6 +97,14 @@ namespace PstSearch.Tests
             Assert.Equal(LicenseService.Instance.RibbonLabel(), _c.GetLabel(new Ctl("PstSearchLicActivate")));
             Assert.Equal(Loc.L("lic.menu.account"), _c.GetLabel(new Ctl("PstSearchLicAccount")));
             Assert.Equal(Loc.T("Ustawienia"), _c.GetScreentip(new Ctl("PstSearchManage")));
+
+            // Dwa szybkie klikniecia "PST Search", gdy okno jeszcze powstaje: jedno okno wyszukiwania.
+            _c.OnOpenSearch(new Ctl("PstSearchOpen"));
+            _c.OnOpenSearch(new Ctl("PstSearchOpen"));
+            Func<int> forms = () => { lock (Application.OpenForms) return Application.OpenForms.OfType<SearchForm>().Count(); };
+            Assert.True(SpinWait.SpinUntil(() => forms() > 0, 10000));
+            Thread.Sleep(1500);
+            Assert.Equal(1, forms());
         }
 
         [Fact, Trait("Licence", "Started")]

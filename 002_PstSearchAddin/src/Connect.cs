@@ -322,11 +322,11 @@ namespace PstSearch.Addin
                 lock (_sync)
                 {
                     // Only one search window: if its thread is still alive the existing form is
-                    // brought forward instead.
-                    if (_form != null && _formThread != null && _formThread.IsAlive)
+                    // brought forward instead, or, while it is still being built, nothing is started.
+                    if (_formThread != null && _formThread.IsAlive)
                     {
                         var f = _form;
-                        try { f.BeginInvoke(new Action(f.BringUp)); } catch { }
+                        if (f != null) try { f.BeginInvoke(new Action(f.BringUp)); } catch { }
                         return;
                     }
                     _formThread = new Thread(FormThreadProc);

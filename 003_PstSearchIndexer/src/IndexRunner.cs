@@ -380,10 +380,24 @@ namespace PstSearch.Indexer
             {
                 _log("    podpinam plik do Outlooka (tymczasowo)...");
                 // Files not in the profile are mounted as Unicode PST, then searched for again. If
-                // the second lookup also fails, the file counts as one error.
+                // the second lookup also fails, the file counts as one error, and the store the mount
+                // added (a StoreID not seen before it) is removed again.
+                var before = new HashSet<string>(StringComparer.Ordinal);
+                foreach (Store st in _ns.Stores) { before.Add(SafeStr(delegate { return st.StoreID; })); Rel(st); }
                 _ns.AddStoreEx(path, OlStoreType.olStoreUnicode);
                 mounted = true;
                 store = FindStore(path);
+                if (store == null)
+                    foreach (Store st in _ns.Stores)
+                    {
+                        string id = SafeStr(delegate { return st.StoreID; });
+                        if (id.Length > 0 && !before.Contains(id))
+                        {
+                            try { _ns.RemoveStore(st.GetRootFolder()); _log("    odpieto plik od Outlooka."); }
+                            catch (System.Exception ex) { _log("    nie udalo sie odpiac pliku: " + ex.Message); }
+                        }
+                        Rel(st);
+                    }
             }
             if (store == null) { _log("    nie udalo sie podpiac pliku."); Errors++; return; }
 
@@ -425,11 +439,11 @@ namespace PstSearch.Indexer
                 // messages added before the failure are kept. Any failure here is ignored so that
                 // unmounting and releasing still happen.
                 try { _db.Commit(); } catch { }
-                // Only a file this run mounted itself is removed from the profile. Files the user
-                // had already attached stay attached.
-                if (mounted && root != null)
+                // Only a file this run mounted itself is removed from the profile, also when its root
+                // folder could not be read above. Files the user had already attached stay attached.
+                if (mounted)
                 {
-                    try { _ns.RemoveStore(root); _log("    odpieto plik od Outlooka."); }
+                    try { if (root == null) root = (Folder)store.GetRootFolder(); _ns.RemoveStore(root); _log("    odpieto plik od Outlooka."); }
                     catch (System.Exception ex) { _log("    nie udalo sie odpiac pliku: " + ex.Message); }
                 }
                 Rel(root); Rel(store);

@@ -369,11 +369,11 @@ namespace PstSearch.Core
         {
             try
             {
-                using (var c = _c.CreateCommand())
+                using (var cmd = _c.CreateCommand())
                 {
-                    c.CommandText = "SELECT c1body FROM mails_fts_content WHERE docid=@i";
-                    c.Parameters.AddWithValue("@i", id);
-                    var v = c.ExecuteScalar();
+                    cmd.CommandText = "SELECT c1body FROM mails_fts_content WHERE docid=@i";
+                    cmd.Parameters.AddWithValue("@i", id);
+                    var v = cmd.ExecuteScalar();
                     return (v == null || v == DBNull.Value) ? "" : Convert.ToString(v);
                 }
             }
@@ -417,7 +417,7 @@ namespace PstSearch.Core
             return stats;
         }
 
-        public long CountMails() { using (var c = _c.CreateCommand()) { c.CommandText = "SELECT COUNT(*) FROM mails"; return Convert.ToInt64(c.ExecuteScalar()); } }
+        public long CountMails() { using (var cmd = _c.CreateCommand()) { cmd.CommandText = "SELECT COUNT(*) FROM mails"; return Convert.ToInt64(cmd.ExecuteScalar()); } }
 
         private static List<Tok> Tokens(string input)
         {
@@ -555,7 +555,7 @@ namespace PstSearch.Core
             if (string.IsNullOrEmpty(offs)) return false;
             var f = offs.Split(new[] { ' ' });
             List<int[]> spans = null;
-            var posCol = new Dictionary<int, int>();
+            var termBits = new Dictionary<int, int>();
             for (int t = 0; t + 3 < f.Length; t += 4)
             {
                 if (!(int.TryParse(f[t], out int col) && int.TryParse(f[t + 1], out int term) && int.TryParse(f[t + 2], out int off))) continue;
@@ -569,8 +569,8 @@ namespace PstSearch.Core
                 }
                 // A term can match in several places, so its bits are OR-ed together into one mask
                 // per term index.
-                posCol.TryGetValue(term, out int cur);
-                posCol[term] = cur | b;
+                termBits.TryGetValue(term, out int cur);
+                termBits[term] = cur | b;
             }
             foreach (var tok in tokens)
             {
@@ -580,7 +580,7 @@ namespace PstSearch.Core
                 int comb = -1;
                 for (int k = tok[0]; k < tok[0] + tok[1]; k++)
                 {
-                    if (!posCol.TryGetValue(k, out int c)) return false;
+                    if (!termBits.TryGetValue(k, out int c)) return false;
                     comb &= c;
                 }
                 // At least one field the term hit must be in the requested scope, otherwise the

@@ -13,7 +13,7 @@ namespace PstSearch.Core
         /// Ticks every 15 ms only while the knob is moving and is stopped once the knob reaches its
         /// end position.
         /// </summary>
-        private readonly Timer _t = new Timer { Interval = 15 };
+        private readonly Timer _timer = new Timer { Interval = 15 };
         private bool _on, _hover;
         private float _pos; // 0=wyłączony, 1=włączony
 
@@ -26,14 +26,14 @@ namespace PstSearch.Core
             TabStop = true;
             Cursor = Cursors.Hand;
             Font = new Font("Segoe UI", 9f);
-            _t.Tick += (s, e) =>
+            _timer.Tick += (s, e) =>
             {
-                float t = _on ? 1f : 0f;
+                float target = _on ? 1f : 0f;
                 // Each tick covers 45% of the remaining distance, so from off the knob goes 0.45,
                 // 0.70, 0.83 and so on. The gap is 0.55^n, which drops under 0.02 after 7 ticks
                 // (about 105 ms), and the knob then snaps to the end.
-                _pos += (t - _pos) * 0.45f;
-                if (Math.Abs(t - _pos) < 0.02f) { _pos = t; _t.Stop(); }
+                _pos += (target - _pos) * 0.45f;
+                if (Math.Abs(target - _pos) < 0.02f) { _pos = target; _timer.Stop(); }
                 Invalidate();
             };
             Size = GetPreferredSize(Size.Empty);
@@ -49,7 +49,7 @@ namespace PstSearch.Core
                 // Without a window handle the timer is not started and the knob jumps straight to
                 // its end. The event fires for changes made in code as well as by the user.
                 if (!IsHandleCreated) { _pos = value ? 1 : 0; Invalidate(); }
-                else { _t.Stop(); _t.Start(); }
+                else { _timer.Stop(); _timer.Start(); }
                 EventHandler h = CheckedChanged; if (h != null) h(this, EventArgs.Empty);
             }
         }
@@ -81,7 +81,7 @@ namespace PstSearch.Core
         protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
         protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
-        protected override void Dispose(bool disposing) { if (disposing) _t.Dispose(); base.Dispose(disposing); }
+        protected override void Dispose(bool disposing) { if (disposing) _timer.Dispose(); base.Dispose(disposing); }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -109,9 +109,9 @@ namespace PstSearch.Core
             int d = (int)Math.Round(h * (0.5f + 0.12f * _pos));
             int pad = (h - d) / 2;
             int startX = 1 + pad, endX = w - 1 - pad - d;
-            int dx = (int)Math.Round(startX + (endX - startX) * _pos);
+            int knobX = (int)Math.Round(startX + (endX - startX) * _pos);
             using (SolidBrush knob = new SolidBrush(Theme.Mix(Theme.C(90, 90, 90), Color.White, _pos)))
-                g.FillEllipse(knob, dx, y + (h - d) / 2, d, d);
+                g.FillEllipse(knob, knobX, y + (h - d) / 2, d, d);
 
             Rectangle tr = new Rectangle(w + (int)Math.Round(10 * K), 0, Math.Max(1, Width - w - (int)Math.Round(10 * K)), Height);
             TextRenderer.DrawText(g, Text ?? "", Font, tr, ForeColor, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -54,7 +54,7 @@ namespace PstSearch.Core
             Match m = VerRx.Match(s ?? "");
             return m.Success && int.TryParse(m.Groups[1].Value, out date) && int.TryParse(m.Groups[2].Value, out build);
         }
-        public static string LocalVersion { get { return "v20261202-94".TrimStart('v', 'V'); } }
+        public static string LocalVersion { get { return AppInfo.Version.TrimStart('v', 'V'); } }
         /// <summary>
         /// The date is compared first and the build only when the dates are equal. Returns false if
         /// the built-in version string does not parse.
@@ -62,7 +62,7 @@ namespace PstSearch.Core
         public static bool IsNewer(int date, int build)
         {
             int ld, lb;
-            if (!TryParseVersion("v20261202-94", out ld, out lb)) return false;
+            if (!TryParseVersion(AppInfo.Version, out ld, out lb)) return false;
             return date > ld || date == ld && build > lb;
         }
 

@@ -110,12 +110,12 @@ namespace PstSearch.Addin
             }
             catch { }
 
-            foreach (var over in keys)
+            foreach (var officeVersion in keys)
             {
                 try
                 {
                     using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
-                        @"Software\Microsoft\Office\" + over + @"\Outlook\Resiliency\DoNotDisableAddinList"))
+                        @"Software\Microsoft\Office\" + officeVersion + @"\Outlook\Resiliency\DoNotDisableAddinList"))
                     {
                         // Skipping a key here still disposes nothing, as CreateSubKey returned no
                         // handle.
@@ -127,7 +127,7 @@ namespace PstSearch.Addin
                             k.SetValue("PstSearch.Addin", 1, Microsoft.Win32.RegistryValueKind.DWord);
                     }
                 }
-                catch (Exception ex) { Log.Write("DoNotDisableAddinList " + over + ": " + ex.Message); }
+                catch (Exception ex) { Log.Write("DoNotDisableAddinList " + officeVersion + ": " + ex.Message); }
             }
         }
 
@@ -510,22 +510,22 @@ namespace PstSearch.Addin
                     }
 
                     var folder = (Outlook.MAPIFolder)parent;
-                    var ex = (Outlook.Explorer)explObj;
+                    var explorer = (Outlook.Explorer)explObj;
 
                     // The folder is switched before activation and selection; AddToSelection only
                     // works on items in the explorer's current folder.
-                    ex.CurrentFolder = folder;
+                    explorer.CurrentFolder = folder;
                     try
                     {
-                        if (ex.WindowState == Outlook.OlWindowState.olMinimizedWindow)
-                            ex.WindowState = Outlook.OlWindowState.olNormalWindow;
+                        if (explorer.WindowState == Outlook.OlWindowState.olMinimizedWindow)
+                            explorer.WindowState = Outlook.OlWindowState.olNormalWindow;
                     }
                     catch { }
-                    try { ex.Activate(); } catch { }
+                    try { explorer.Activate(); } catch { }
 
                     // SelectIn returns null when the item was selected, otherwise the last error
                     // text.
-                    string sel = SelectIn(ex, obj);
+                    string sel = SelectIn(explorer, obj);
                     if (sel == null) Log.Write("TryReveal: zaznaczono od razu");
                     if (sel != null)
                     {
@@ -535,20 +535,20 @@ namespace PstSearch.Addin
                         string sel2 = null;
                         try
                         {
-                            var cv2 = ex.CurrentView as Outlook.View;
+                            var currentView = explorer.CurrentView as Outlook.View;
                             // Clearing the filter changes the saved view for this folder, not just
                             // this one reveal.
-                            if (cv2 != null && !string.IsNullOrEmpty(cv2.Filter)) { cv2.Filter = ""; cv2.Apply(); }
+                            if (currentView != null && !string.IsNullOrEmpty(currentView.Filter)) { currentView.Filter = ""; currentView.Apply(); }
                         }
                         catch { }
-                        sel2 = SelectIn(ex, obj);
+                        sel2 = SelectIn(explorer, obj);
                         if (sel2 != null)
                         {
                             Log.Write("TryReveal po zdjeciu filtra: " + sel2);
                             try
                             {
-                                var cv3 = ex.CurrentView as Outlook.View;
-                                Log.Write("TryReveal: widok=" + (cv3 != null ? cv3.Name + " typ=" + cv3.ViewType.ToString() : "?") + ", folder=" + folder.FolderPath);
+                                var currentView = explorer.CurrentView as Outlook.View;
+                                Log.Write("TryReveal: widok=" + (currentView != null ? currentView.Name + " typ=" + currentView.ViewType.ToString() : "?") + ", folder=" + folder.FolderPath);
                             }
                             catch { }
                             // Some view types won't find the item (e.g. a grouped/conversation view
@@ -571,8 +571,8 @@ namespace PstSearch.Addin
                                         // About 300 ms of pumped messages (6 x 50) so the newly
                                         // applied view is populated before selecting.
                                         for (int k = 0; k < 6; k++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(50); }
-                                        try { ex.ClearSelection(); } catch { }
-                                        ex.AddToSelection(obj);
+                                        try { explorer.ClearSelection(); } catch { }
+                                        explorer.AddToSelection(obj);
                                         Log.Write("TryReveal: zadzialalo w widoku " + vv.Name);
                                         ok = true;
                                     }
@@ -666,7 +666,7 @@ namespace PstSearch.Addin
 
         private static string SafeStr(Func<string> f) { try { return f(); } catch (Exception e) { return "?" + e.Message; } }
 
-        private static string SelectIn(Outlook.Explorer ex, object item)
+        private static string SelectIn(Outlook.Explorer explorer, object item)
         {
             string err = "nieznany blad";
             // Up to 12 attempts with about 240 ms of pumped messages between them, so a failed
@@ -675,8 +675,8 @@ namespace PstSearch.Addin
             {
                 try
                 {
-                    try { ex.ClearSelection(); } catch { }
-                    ex.AddToSelection(item);
+                    try { explorer.ClearSelection(); } catch { }
+                    explorer.AddToSelection(item);
                     return null;   // success
                 }
                 catch (Exception e) { err = e.Message; }
@@ -806,7 +806,7 @@ namespace PstSearch.Addin
                             finally { try { Marshal.ReleaseComObject(stores); } catch { } }
                             if (found != null)
                             {
-                                var root = ((Outlook.Store)found).GetRootFolder();
+                                var root = found.GetRootFolder();
                                 // RemoveStore takes the store's root folder, not the store itself.
                                 try { _app.Session.RemoveStore(root); }
                                 finally { try { Marshal.ReleaseComObject(root); } catch { } try { Marshal.ReleaseComObject(found); } catch { } }

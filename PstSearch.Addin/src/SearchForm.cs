@@ -78,7 +78,7 @@ namespace PstSearch.Addin
         private readonly Font _bold;
         private List<string> _terms = new List<string>();
         private SearchHit _shown;
-        private Process _idx;
+        private Process _indexerProcess;
 
         internal SearchForm(Connect c)
         {
@@ -474,13 +474,13 @@ namespace PstSearch.Addin
         /// <summary>Zmiana w Outlooku (zapis elementu), potem ten sam stan w indeksie i w wierszu.</summary>
         internal void ChangeState(Action<Outlook.MailItem> change)
         {
-            var db = AppConfig.Load().DbPath;
+            var dbPath = AppConfig.Load().DbPath;
             foreach (var it in SelRows())
             {
                 var h = (SearchHit)it.Tag;
                 var st = _c.ChangeItem(h.EntryId, change);
                 if (st.Error != null) { StatusLabel.Text = st.Error; break; }
-                try { IndexDb.UpdateStateDirect(db, h.Id, st.Unread ? 1 : 0, st.Categories, st.Flag, st.Importance, st.LastModTicks); }
+                try { IndexDb.UpdateStateDirect(dbPath, h.Id, st.Unread ? 1 : 0, st.Categories, st.Flag, st.Importance, st.LastModTicks); }
                 catch (Exception ex)
                 {
                     Log.Write("Zapis stanu w indeksie: " + ex.Message);
@@ -509,9 +509,9 @@ namespace PstSearch.Addin
 
         private void RefreshIndex()
         {
-            if (_idx != null) return;
-            _idx = _c.StartIndexerProcess("--run --default");
-            if (_idx == null) return;
+            if (_indexerProcess != null) return;
+            _indexerProcess = _c.StartIndexerProcess("--run --default");
+            if (_indexerProcess == null) return;
             _refresh.Enabled = false;
             StatusLabel.Text = Loc.T("Indeksowanie...");
             _poll.Start();
@@ -520,8 +520,8 @@ namespace PstSearch.Addin
         /// <summary>Co sekunde: postep z RunStatus; po zakonczeniu znaczenie kodu wyjscia i ponowne wyszukiwanie.</summary>
         private void Poll()
         {
-            if (_idx == null) { _poll.Stop(); return; }
-            if (!_idx.HasExited)
+            if (_indexerProcess == null) { _poll.Stop(); return; }
+            if (!_indexerProcess.HasExited)
             {
                 var s = RunStatus.Read();
                 if (s != null && s.State == "running")
@@ -530,9 +530,9 @@ namespace PstSearch.Addin
                 return;
             }
             _poll.Stop();
-            int code = _idx.ExitCode;
-            _idx.Dispose();
-            _idx = null;
+            int code = _indexerProcess.ExitCode;
+            _indexerProcess.Dispose();
+            _indexerProcess = null;
             _refresh.Enabled = true;
             StatusLabel.Text = "";
             RunSearch();

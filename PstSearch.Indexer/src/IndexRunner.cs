@@ -95,7 +95,7 @@ namespace PstSearch.Indexer
         {
             // This records whether Outlook was already running, so the finally block quits Outlook
             // only if this run started it.
-            bool ownerWasRunning = Process.GetProcessesByName("OUTLOOK").Length > 0;
+            bool outlookWasRunning = Process.GetProcessesByName("OUTLOOK").Length > 0;
             _tempDir = Path.Combine(Path.GetTempPath(), "PstSearch");
             try { Directory.CreateDirectory(_tempDir); } catch { }
             var sw = Stopwatch.StartNew();
@@ -168,7 +168,7 @@ namespace PstSearch.Indexer
             finally
             {
                 try { if (_db != null) _db.Dispose(); } catch { }
-                try { if (_app != null && !ownerWasRunning) _app.Quit(); } catch { }
+                try { if (_app != null && !outlookWasRunning) _app.Quit(); } catch { }
                 Rel(_ns); Rel(_app);
                 try { if (Directory.Exists(_tempDir)) Directory.Delete(_tempDir, true); } catch { }
             }
@@ -364,11 +364,11 @@ namespace PstSearch.Indexer
             _log("=== " + path + (isDefault ? "  [plik domyslny - zawsze sprawdzany]"
                                    : (isArch ? "  [ARCH]" : "")));
             try {
-                long mP = 0, mL = 0;
+                long prevSize = 0, prevTicks = 0;
                 if (Force) { _log("    (reindeks - bez pomijania plikow)"); }
-                else if (_db.GetStoreSignature(path, out mP, out mL))
-                    _log("    (plik zmieniony od ostatniego razu: rozmiar " + mP + " -> " + sz + " B, roznica "
-                         + ((sz - mP) / 1024L) + " KB, prog " + tol + " KB" + (isArch ? ", plik ARCH" : "") + ")");
+                else if (_db.GetStoreSignature(path, out prevSize, out prevTicks))
+                    _log("    (plik zmieniony od ostatniego razu: rozmiar " + prevSize + " -> " + sz + " B, roznica "
+                         + ((sz - prevSize) / 1024L) + " KB, prog " + tol + " KB" + (isArch ? ", plik ARCH" : "") + ")");
                 else _log("    (brak zapisanego stanu pliku - poprzednie przejrzenie nie zostalo ukonczone)");
             } catch { }
 
@@ -660,7 +660,7 @@ namespace PstSearch.Indexer
                 _log(string.Format("  {0}: nowych {1} (z {2})", folderPath, Added - addedBefore, Scanned - scannedBefore));
         }
 
-        private bool IndexOne(string entryId, string storeId, string folderPath, string key, long lm)
+        private bool IndexOne(string entryId, string storeId, string folderPath, string key, long lastMod)
         {
             object item = _ns.GetItemFromID(entryId, storeId);
             MailItem mail = item as MailItem;
@@ -671,7 +671,7 @@ namespace PstSearch.Indexer
             try
             {
                 var r = new MailRecord();
-                r.EntryId = entryId; r.StoreKey = key; r.FolderPath = folderPath; r.LastMod = lm;
+                r.EntryId = entryId; r.StoreKey = key; r.FolderPath = folderPath; r.LastMod = lastMod;
                 r.Subject = SafeStr(delegate { return mail.Subject; });
                 r.Sender = SafeStr(delegate { return mail.SenderName; });
 
@@ -785,11 +785,11 @@ namespace PstSearch.Indexer
                             if (t.Length > 0) text.Append(t).Append(' ');
                         }
                     }
-                    catch (System.Exception pe)
+                    catch (System.Exception ex)
                     {
                         // A fatal COM error must reach the reconnect logic. Any other attachment
                         // failure skips only that attachment.
-                        if (pe is COMException && IsFatal((COMException)pe)) throw;
+                        if (ex is COMException && IsFatal((COMException)ex)) throw;
                         // pozostale bledy zalacznika pomijamy
                     }
                     finally
